@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace CYRARIX
+{
+    public partial class App : Application
+    {
+    }
+}
