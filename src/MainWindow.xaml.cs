@@ -1003,8 +1003,8 @@ namespace CYRARIX
                     Connect(detecteCYRARIX);
                 }
 
-                // A manually added device has to answer a ping as well. Only then is it loaded and
-                // registered, by passing true to the button refresh.
+                // A manually added device has to answer a ping as well. Only then is it loaded and,
+                // where the monitoring system is found, registered by the button refresh.
                 if (dataPort.IsConnected)
                 {
                     if (!dataPort.Ping(1000))
@@ -1013,7 +1013,7 @@ namespace CYRARIX
 
                 if (dataPort.IsConnected)
                 {
-                    RefreshTabDeviceButtons(dataPort.IsConnected, true);
+                    RefreshTabDeviceButtons(dataPort.IsConnected, mainData != null);
                 }
                 else
                 {
@@ -2547,6 +2547,7 @@ namespace CYRARIX
             // The combo box index is used directly in availableUnits, which relies on both lists
             // being filled in the same order.
             PLCUnitType unit = availableUnits[cbUnits.SelectedIndex];
+            lvZeroingChannels.Items.Clear();
             lvChannels.Items.Clear();
             lvOutputChannels.Items.Clear();
             tiResetTotal.IsEnabled = false;
@@ -2802,7 +2803,21 @@ namespace CYRARIX
 
         private void btnCombinedSaveAll_Click(object sender, RoutedEventArgs e)
         {
+            for (int ix = 0; ix < lvCombinedChannels.Items.Count; ix++)
+            {
+                if (lvCombinedChannels.Items[ix] is ucCombinedInputSettingsField)
+                {
+                    ucCombinedInputSettingsField field = lvCombinedChannels.Items[ix] as ucCombinedInputSettingsField;
 
+                    if (!field.SaveChanges())
+                    {
+                        ShowMessageReadingError(dictionary);
+                        return;
+                    }
+                }
+            }
+
+            ShowMessageReadingDone(dictionary);
         }
     }
 }
