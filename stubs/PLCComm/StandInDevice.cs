@@ -61,7 +61,7 @@ namespace PLCComm
             offsets = new float[channels.Count];
             totals = new double[channels.Count];
 
-            outputs.Add(new DataPort.OutputChannelConfig { ChannelNumber = 1, InputChannelNumber = 1, Mode = 2, MinValue = 2, MaxValue = 8, Name = "High pressure" });
+            outputs.Add(new DataPort.OutputChannelConfig { ChannelNumber = 1, InputChannelNumber = 1, Mode = 2, MinValue = 2, MaxValue = 5, Name = "High pressure" });
             outputs.Add(new DataPort.OutputChannelConfig { ChannelNumber = 2, InputChannelNumber = 2, Mode = 0, Name = "Output 2" });
             latched = new bool[outputs.Count];
             states = new byte[outputs.Count];
