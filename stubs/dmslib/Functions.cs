@@ -12,11 +12,9 @@ namespace dmslib
 {
     public static class ConvertDouble
     {
-        private const int MAX_DECIMALS = 15;
-
         /// <summary>
         /// Parses a number with a point or a comma as the decimal mark and no thousands separators.
-        /// Blank text, or anything but a finite number, gives false and 0.
+        /// Blank text, or anything but a number, gives false and 0.
         /// </summary>
         public static bool TryConvertToDouble(string text, out double value)
         {
@@ -27,14 +25,7 @@ namespace dmslib
             }
             NumberStyles styles = NumberStyles.AllowLeadingWhite | NumberStyles.AllowTrailingWhite
                 | NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent;
-            double parsed;
-            if (!double.TryParse(text.Replace(',', '.'), styles, CultureInfo.InvariantCulture, out parsed)
-                || double.IsNaN(parsed) || double.IsInfinity(parsed))
-            {
-                return false;
-            }
-            value = parsed;
-            return true;
+            return double.TryParse(text.Replace(',', '.'), styles, CultureInfo.InvariantCulture, out value);
         }
 
         /// <summary>
@@ -42,27 +33,12 @@ namespace dmslib
         /// </summary>
         public static string ToString(double value, int decimals)
         {
-            int d = Clamp(decimals);
-            double rounded = ToDouble(value, d);
-            if (rounded == 0)
-            {
-                rounded = 0; // no "-0.000"
-            }
-            return rounded.ToString("F" + d.ToString(CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
+            return ToDouble(value, decimals).ToString("F" + decimals, CultureInfo.InvariantCulture);
         }
 
         public static double ToDouble(double value, int decimals)
         {
-            if (double.IsNaN(value) || double.IsInfinity(value))
-            {
-                return value;
-            }
-            return Math.Round(value, Clamp(decimals), MidpointRounding.AwayFromZero);
-        }
-
-        private static int Clamp(int decimals)
-        {
-            return Math.Max(0, Math.Min(MAX_DECIMALS, decimals));
+            return Math.Round(value, decimals, MidpointRounding.AwayFromZero);
         }
     }
 

@@ -91,10 +91,6 @@ namespace dmslib
         public string ReadFromFile(string path, List<UnitListType> list, dct.LngDictionary dictionary)
         {
             dct.LngDictionary texts = dictionary ?? this.dictionary;
-            if (list == null)
-            {
-                return Text(texts, "InvalidData");
-            }
             list.Clear();
             if (string.IsNullOrWhiteSpace(path) || !File.Exists(path))
             {
