@@ -1407,23 +1407,20 @@ namespace CYRARIX
 
         private void BtnSoftwareTotalzerSave_Click(object sender, RoutedEventArgs e)
         {
-            if (lvSoftwareTotalizerChannels.Items.Count > 0)
+            List<ChannelListType> softTotalizerChannelList = new List<ChannelListType>();
+            for (int ix = 0; ix < lvSoftwareTotalizerChannels.Items.Count; ix++)
             {
-                List<ChannelListType> softTotalizerChannelList = new List<ChannelListType>();
-                for (int ix = 0; ix < lvSoftwareTotalizerChannels.Items.Count; ix++)
+                ucSoftwareTotalizerField field = (ucSoftwareTotalizerField)lvSoftwareTotalizerChannels.Items[ix];
+                string error;
+                if (field.CheckAndSetData(out error))
+                    softTotalizerChannelList.Add(field.channel);
+                else
                 {
-                    ucSoftwareTotalizerField field = (ucSoftwareTotalizerField)lvSoftwareTotalizerChannels.Items[ix];
-                    string error;
-                    if (field.CheckAndSetData(out error))
-                        softTotalizerChannelList.Add(field.channel);
-                    else
-                    {
-                        MessageBox.Show(error, dictionary.Translate("Error!"));
-                        return;
-                    }
+                    MessageBox.Show(error, dictionary.Translate("Error!"));
+                    return;
                 }
-                CreateAndOverwriteChannelList(dictionary, mainData, plcData, channelListFromDMS, softTotalizerChannelList);
             }
+            CreateAndOverwriteChannelList(dictionary, mainData, plcData, channelListFromDMS, softTotalizerChannelList);
         }
 
         private void btnResetAllTotals_Click(object sender, RoutedEventArgs e)
@@ -1698,6 +1695,11 @@ namespace CYRARIX
                     }
                 }
             }
+            else
+            {
+                MessageBox.Show(dictionary.Translate("InvalidData"), dictionary.Translate("Error"));
+                return;
+            }
 
             network_v4.ip = tbDeviceIP.Text;
             network_v4.mask = tbSubnetMask.Text;
@@ -1777,8 +1779,8 @@ namespace CYRARIX
 
         private void CheckFields()
         {
-            // Apply is enabled from the address and mask alone. The gateway is checked only when
-            // Apply is pressed, and then only as part of the duplicate check.
+            // Apply is enabled from the address and mask alone. The gateway is checked when Apply
+            // is pressed, and settings that fail that check are not sent.
             if (IPFunctions.CheckIpValidation(tbDeviceIP.Text)
                && IPFunctions.CheckMaskValidation(tbSubnetMask.Text))
                 btnChangeIpApply.IsEnabled = true;
@@ -2225,7 +2227,7 @@ namespace CYRARIX
                 channel.unit = plcData.channelsConfig[ix].ChannelUnit;
                 channel.channelType = ChannelListType.TypeOfChannel.Physical;
             }
-            if (softwareTotaliserChannels != null && softwareTotaliserChannels.Count > 0)
+            if (softwareTotaliserChannels != null)
             {
                 for (int ix = 0; ix < softwareTotaliserChannels.Count; ix++)
                 {
@@ -2239,8 +2241,8 @@ namespace CYRARIX
                         channelList.Add(softwareTotaliserChannels[ix]);
                 }
                 // Trailing entries beyond physical plus software channels are dropped, so software
-                // channels removed in the UI also disappear from the written list. This trimming
-                // happens only when at least one software channel is passed in.
+                // channels removed in the UI also disappear from the written list, even when none
+                // is left.
                 if (channelList.Count > plcData.channelsConfig.Count + softwareTotaliserChannels.Count)
                 {
                     for (int ix = channelList.Count - 1; ix >= plcData.channelsConfig.Count + softwareTotaliserChannels.Count; ix--)

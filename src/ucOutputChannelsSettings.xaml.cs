@@ -98,6 +98,7 @@ namespace CYRARIX
             cbInvert.IsChecked = plcData.outputChannelsConfig[channelIndex - 1].NO_NC;
             cbInvert.Click += new RoutedEventHandler(CbInvert_Click);
 
+            cbChannels.Items.Clear();
             foreach (DataPort.ChannelConfig c in plcData.channelsConfig)
             {
                 cbChannels.Items.Add(c.ChannelName + " [" + c.ChannelUnit + "]");

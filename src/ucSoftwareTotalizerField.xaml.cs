@@ -64,6 +64,7 @@ namespace CYRARIX
             // Source items are named "CH n", 1-based, and the saved TotalSrcChannel is matched by
             // that exact text. With no match the first channel is chosen, which also fires
             // SelectionChanged and replaces the units with those of that channel.
+            cbSourceChannel.Items.Clear();
             for (int i = 0; i < plcData.channelsConfig.Count; i++)
             {
                 string densityStr = String.Format("CH {0}", i+1);
