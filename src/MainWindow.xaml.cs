@@ -228,11 +228,12 @@ namespace CYRARIX
             }
             else
             {
-                // The quick mode reads the unit list without a null check. It needs the monitoring
-                // system's configuration to have been loaded.
+                // The quick mode reads the unit list from the monitoring system's configuration.
+                // Without that configuration the list stays empty and no unit is offered.
                 List<UnitListType> tmpUnitList = new List<UnitListType>();
                 UnitList unitListClass = new UnitList();
-                unitListClass.ReadFromFile(Path.Combine(mainData.mainDirectoryPath, mainData.unitsFolder, "UnitList.txt"), tmpUnitList, dictionary);
+                if (mainData != null)
+                    unitListClass.ReadFromFile(Path.Combine(mainData.mainDirectoryPath, mainData.unitsFolder, "UnitList.txt"), tmpUnitList, dictionary);
 
                 if (tmpUnitList.Count == 0)
                     return;
@@ -1399,10 +1400,10 @@ namespace CYRARIX
             int chNr = countSoft + 1;
             ucSoftwareTotalizerField field = new ucSoftwareTotalizerField(this, dictionary, dataPort, plcData, chNr, countPhysical + chNr, mainData, channelList);
             lvSoftwareTotalizerChannels.Items.Add(field);
-            // The new entry is also appended to the stored channel list, so that list keeps the
-            // order physical channels first, then software channels, as the count check during
-            // loading expects.
-            channelListFromDMS.Add(channelList);
+            // The new entry is also appended to the stored channel list, where there is one, so
+            // that list keeps the order physical channels first, then software channels, as the
+            // count check during loading expects. Without one, Save writes a new list.
+            channelListFromDMS?.Add(channelList);
         }
 
         private void BtnSoftwareTotalzerSave_Click(object sender, RoutedEventArgs e)
@@ -2279,8 +2280,9 @@ namespace CYRARIX
                         RefreshUnitList();
                         unitFromDMS = false;
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        MessageBox.Show(ex.Message);
                     }
                 }
             }

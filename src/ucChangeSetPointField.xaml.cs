@@ -30,9 +30,9 @@ namespace CYRARIX
 
             // Inputs number and names.
             string labelText = channelConfig.ChannelNumber.ToString() + ". ";
-            // InputChannelNumber is 1-based, so channel 3 reads channelNames[2]; a value of 0
-            // would index -1 and throw, as the check only guards the upper bound.
-            if (channelConfig.InputChannelNumber <= channelNames.Count)
+            // InputChannelNumber is 1-based, so channel 3 reads channelNames[2]; 0 means no
+            // linked input and adds no name.
+            if (channelConfig.InputChannelNumber > 0 && channelConfig.InputChannelNumber <= channelNames.Count)
             {
                 labelText += channelNames[channelConfig.InputChannelNumber - 1];
             }

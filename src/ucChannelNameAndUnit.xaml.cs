@@ -155,9 +155,9 @@ namespace CYRARIX
                 btnSaveChanges.IsEnabled = false;
             else
             {
-                // Compares against stored names, which may hold the inserted line break, so a long
-                // name can match differently than typed.
-                int alreadyExists = plcData.channelsConfig.FindIndex(x => x.ChannelName == tbChannelNameUser.Text);
+                // Stored names may hold the line break that Save inserts, or a space in its place
+                // after a reload, so both sides are compared as Save would store them.
+                int alreadyExists = plcData.channelsConfig.FindIndex(x => x.ChannelName.Replace("\n", " ") == ConvertToTwoLines(tbChannelNameUser.Text, 25).Replace("\n", " "));
                 // Finding this same channel's own name is not a clash.
                 if (alreadyExists != -1 && alreadyExists != this.channelNumber)
                 {

@@ -99,10 +99,11 @@ namespace CYRARIX
             tbMinValue.Text = plcData.channelsConfig[channelIndex].MinValue.ToString();
             tbMaxValue.Text = plcData.channelsConfig[channelIndex].MaxValue.ToString();
             tbFactor.Text = plcData.channelsConfig[channelIndex].CalFactorValue.ToString();
+            cbFilterValue.SelectionChanged -= cbFilterValue_SelectionChanged;
             FilterValue = plcData.channelsConfig[channelIndex].Filter;
             // Subscribed only after FilterValue is set from the stored config, so the initial
             // selection does not run CheckData and Save stays disabled until the user edits
-            // something.
+            // something. A reload unsubscribes first, so one handler stays.
             cbFilterValue.SelectionChanged += cbFilterValue_SelectionChanged;
             cbLimitedToSpan.IsChecked = plcData.channelsConfig[channelIndex].F2;
 
@@ -116,7 +117,7 @@ namespace CYRARIX
         /// <summary>
         /// Value is in tenths of a second, as stored in the channel config. For example, 5 selects
         /// 0.5 s (index 4) and 20 selects 2 s (index 6). A value not in the table clears the
-        /// selection to -1.
+        /// selection to -1, which reads back as the stored value.
         /// </summary>
         public int FilterValue
         {
@@ -136,6 +137,8 @@ namespace CYRARIX
             }
             get
             {
+                if (cbFilterValue.SelectedIndex == -1)
+                    return plcData.channelsConfig[channelIndex].Filter;
                 return Convert.ToInt32(filterValues[cbFilterValue.SelectedIndex] * 10);
             }
         }
@@ -167,7 +170,7 @@ namespace CYRARIX
 
         /// <summary>
         /// All six fields are parsed whatever the input type, including hidden ones. Save is
-        /// enabled only when every one of them parses.
+        /// enabled only when every one of them parses, CAN position and length as bytes.
         /// </summary>
         private bool CheckData()
         {
@@ -175,8 +178,8 @@ namespace CYRARIX
                 ConvertDouble.TryConvertToDouble(tbMaxValue.Text, out val1) &&
                 ConvertDouble.TryConvertToDouble(tbFactor.Text, out val1) &&
                 int.TryParse(tbCANPGN.Text, out int val2) &&
-                int.TryParse(tbCANPosition.Text, out val2) &&
-                int.TryParse(tbCANLength.Text, out val2)
+                byte.TryParse(tbCANPosition.Text, out byte val3) &&
+                byte.TryParse(tbCANLength.Text, out val3)
                 )
             {
                 btnSave.IsEnabled = true;
@@ -216,8 +219,8 @@ namespace CYRARIX
             plcData.channelsConfig[channelIndex].F2 = cbLimitedToSpan.IsChecked.Value;
 
             int.TryParse(tbCANPGN.Text, out int pgn);
-            // Position and length are stored as bytes: text outside 0 to 255 fails this parse and
-            // stores 0.
+            // Position and length are stored as bytes; CheckData enables Save only when both
+            // parse as bytes.
             byte.TryParse(tbCANPosition.Text, out byte pos);
             byte.TryParse(tbCANLength.Text, out byte len);
 
@@ -255,8 +258,9 @@ namespace CYRARIX
 
         private void cbLimitedToSpan_Click(object sender, RoutedEventArgs e)
         {
-            // Checkbox changes enable Save directly, without going through CheckData.
-            btnSave.IsEnabled = true;
+            // Checkbox changes enable Save through CheckData, so a field that fails to parse
+            // keeps it disabled.
+            CheckData();
         }
 
         private void btnCalculateFactor_Click(object sender, RoutedEventArgs e)

@@ -92,13 +92,15 @@ namespace CYRARIX
                 comboBoxes[i].ItemsSource = channelNameAndAddresses;
                 // Slot i shows the entry whose address equals CombinedChannels[i]. An address not
                 // in the list falls back to "-" and is written as 0 on the next Save. Setting
-                // SelectedIndex here raises cbChannel_SelectionChanged, which enables Save.
+                // SelectedIndex here raises cbChannel_SelectionChanged, which enables Save, so
+                // Save is disabled again after the loop until the user picks a channel.
                 indexOf = channelNameAndAddresses.FindIndex(x => x.Address == plcData.channelsConfig[channelIndex].CombinedChannels[i]);
                 if (indexOf != -1)
                     comboBoxes[i].SelectedIndex = indexOf;
                 else
                     comboBoxes[i].SelectedIndex = 0;
             }
+            btnSave.IsEnabled = false;
         }
         
         public float[] ActualData

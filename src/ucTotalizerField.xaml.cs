@@ -39,6 +39,7 @@ namespace CYRARIX
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             cbIsEnabled.IsChecked = plcData.channelsConfig[channelIndex].TotalizerEnable;
+            cbFactor.SelectionChanged -= cbFactor_SelectionChanged;
 
             float fValue = plcData.channelsConfig[channelIndex].CalFactorValue;
             // Only 1, 60 and 3600 have combo entries. Any other stored factor is shown as 1, and
@@ -51,7 +52,8 @@ namespace CYRARIX
                 btnSaveChanges.IsEnabled = true;
             }
             // Subscribed only after Factor is set from the controller value, so the initial
-            // selection does not enable Save. The XAML has no handler for this event.
+            // selection does not enable Save. The XAML has no handler for this event, and a
+            // reload unsubscribes first, so one handler stays.
             cbFactor.SelectionChanged += cbFactor_SelectionChanged;
         }
         public float[] ActualData
@@ -118,12 +120,15 @@ namespace CYRARIX
 
             plcData.channelsConfig[channelIndex].TotalizerEnable = cbIsEnabled.IsChecked.Value;
             plcData.channelsConfig[channelIndex].CalFactorValue = Factor;
+            // Save is disabled only after the device accepts the config, so a failed send leaves
+            // it enabled for another try.
             if (dataPort.Send_ChannelConfig(plcData.channelsConfig[channelIndex], 2000))
+            {
                 MainWindow.ShowMessageSendingDone(dictionary);
+                btnSaveChanges.IsEnabled = false;
+            }
             else
                 MainWindow.ShowMessageSendingError(dictionary);
-
-            btnSaveChanges.IsEnabled = false;
 
         }
         private void cbIsEnabled_Click(object sender, RoutedEventArgs e)
