@@ -154,9 +154,9 @@ namespace CYRARIX
                 // path is passed to the loader. A missing or unreadable file is ignored and the
                 // tool runs without the monitoring system.
                 string dmsConfigFile_old = Path.Combine(Constants.DMS_MAIN_FOLDER, "cfg", "dms.cfg");
-                string dmsConfgfile = Path.Combine(Constants.DMS_MAIN_FOLDER, "cfg", "dms.json");
+                string dmsConfigFile = Path.Combine(Constants.DMS_MAIN_FOLDER, "cfg", "dms.json");
 
-                if (File.Exists(dmsConfigFile_old) || File.Exists(dmsConfgfile))
+                if (File.Exists(dmsConfigFile_old) || File.Exists(dmsConfigFile))
                 {
                     try
                     {
@@ -977,9 +977,9 @@ namespace CYRARIX
                 unitFromDMS = false;
                 channelListFromDMS = null;
 
-                UnitListType detecteCYRARIX = null;
+                UnitListType detectedCYRARIX = null;
                 plcData = new PLCData();
-                detecteCYRARIX = new UnitListType()
+                detectedCYRARIX = new UnitListType()
                 {
                     name = "CYRARIX",
                     nameUser = dictionary.ConvertTranslationToUserName("CYRARIX"),
@@ -994,14 +994,14 @@ namespace CYRARIX
                 };
                 // Ports 2000 and 2001 are stored in the unit entry for the monitoring system. The
                 // connection here uses the TCP port from the command line instead.
-                detecteCYRARIX.ethPorts = new List<int>();
-                detecteCYRARIX.ethPorts.Add(2000);
-                detecteCYRARIX.ethPorts.Add(2001);
+                detectedCYRARIX.ethPorts = new List<int>();
+                detectedCYRARIX.ethPorts.Add(2000);
+                detectedCYRARIX.ethPorts.Add(2001);
 
-                if (detecteCYRARIX != null)
+                if (detectedCYRARIX != null)
                 {
-                    plcData.unit = detecteCYRARIX;
-                    Connect(detecteCYRARIX);
+                    plcData.unit = detectedCYRARIX;
+                    Connect(detectedCYRARIX);
                 }
 
                 // A manually added device has to answer a ping as well. Only then is it loaded and,
@@ -1961,9 +1961,9 @@ namespace CYRARIX
                     // Only the counts of channel types are compared. Hardware version text appears
                     // in the error message but is not part of the match, so a file from another
                     // hardware version still loads when the counts agree.
-                    string cfg1_ = getConfigInfo(plcData, out cfg1);
+                    string plcConfigInfo = getConfigInfo(plcData, out cfg1);
                     string cfg2 = "";
-                    string cfg2_ = getConfigInfo(newDevice, out cfg2);
+                    string fileConfigInfo = getConfigInfo(newDevice, out cfg2);
                     bool overwriteHardwareConfig = false;
                     if(isAdmin)
                     {
@@ -1984,8 +1984,8 @@ namespace CYRARIX
                     }
                     else
                     {
-                        string text = dictionary.Translate("CannotLoadSettingsToDeviceIncompatibleConfig!") + Environment.NewLine + Environment.NewLine + dictionary.Translate("PLC") + ":" + Environment.NewLine + cfg1_
-                            + Environment.NewLine + dictionary.Translate("File") + ":" + Environment.NewLine + cfg2_;
+                        string text = dictionary.Translate("CannotLoadSettingsToDeviceIncompatibleConfig!") + Environment.NewLine + Environment.NewLine + dictionary.Translate("PLC") + ":" + Environment.NewLine + plcConfigInfo
+                            + Environment.NewLine + dictionary.Translate("File") + ":" + Environment.NewLine + fileConfigInfo;
                         MessageBox.Show(text, dictionary.Translate("Error!"));
                     }
                 }
@@ -2059,13 +2059,13 @@ namespace CYRARIX
                 {
                     for (int ix = 0; ix < plcData.channelsConfig.Count; ix++)
                     {
-                        DataPort.ChannelNameOrUnit tmpStr = new DataPort.ChannelNameOrUnit();
-                        tmpStr.channelNumber = plcData.channelsConfig[ix].ChannelNumber;
-                        tmpStr.name = plcData.channelsConfig[ix].ChannelName;
+                        DataPort.ChannelNameOrUnit channelNameOrUnit = new DataPort.ChannelNameOrUnit();
+                        channelNameOrUnit.channelNumber = plcData.channelsConfig[ix].ChannelNumber;
+                        channelNameOrUnit.name = plcData.channelsConfig[ix].ChannelName;
                         // Name, unit and config are sent in this order for each channel. The first
                         // failure stops all further sending, and the output loop is skipped as
                         // well.
-                        if (!dataPort.Send_ChannelName(tmpStr, timeout))
+                        if (!dataPort.Send_ChannelName(channelNameOrUnit, timeout))
                         {
                             error = true;
                             break;
@@ -2075,8 +2075,8 @@ namespace CYRARIX
                             pbProgress.Value++;
                         }));
                         System.Threading.Thread.Sleep(20);
-                        tmpStr.name = plcData.channelsConfig[ix].ChannelUnit;
-                        if (!dataPort.Send_ChannelUnit(tmpStr, timeout))
+                        channelNameOrUnit.name = plcData.channelsConfig[ix].ChannelUnit;
+                        if (!dataPort.Send_ChannelUnit(channelNameOrUnit, timeout))
                         {
                             error = true;
                             break;

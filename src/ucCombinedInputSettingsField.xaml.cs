@@ -64,14 +64,14 @@ namespace CYRARIX
             // "-" with address 0 marks an empty slot; ActualData counts only addresses above 0 as
             // set.
             channelNameAndAddresses.Add(new channelNameAndAddress("-", 0));
-            foreach (var channelsConfig in plcData.channelsConfig)
+            foreach (var channelConfig in plcData.channelsConfig)
             {
                 // The channel itself and channels with InputType 5 are left out of the choices.
-                if (channelsConfig.Address != plcData.channelsConfig[channelIndex].Address)
+                if (channelConfig.Address != plcData.channelsConfig[channelIndex].Address)
                 {
-                    if (channelsConfig.InputType != 5)
+                    if (channelConfig.InputType != 5)
                     {
-                        channelNameAndAddresses.Add(new channelNameAndAddress(channelsConfig.ChannelName, channelsConfig.Address));
+                        channelNameAndAddresses.Add(new channelNameAndAddress(channelConfig.ChannelName, channelConfig.Address));
                     }
                 }
                 
@@ -118,9 +118,9 @@ namespace CYRARIX
                         // Green when at least one slot holds an address above 0, red when all are
                         // 0. Uses the stored config, not unsaved selections.
                         bool combinedOK = false;
-                        foreach (var combinedChannels in plcData.channelsConfig[channelIndex].CombinedChannels)
+                        foreach (var combinedChannel in plcData.channelsConfig[channelIndex].CombinedChannels)
                         {
-                            if (combinedChannels>0)
+                            if (combinedChannel>0)
                             {
                                 combinedOK = true;
                                 break;

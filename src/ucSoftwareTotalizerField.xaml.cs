@@ -67,9 +67,9 @@ namespace CYRARIX
             cbSourceChannel.Items.Clear();
             for (int i = 0; i < plcData.channelsConfig.Count; i++)
             {
-                string densityStr = String.Format("CH {0}", i+1);
-                cbSourceChannel.Items.Add(densityStr);
-                if (densityStr == channel.TotalSrcChannel)
+                string sourceChannelName = String.Format("CH {0}", i+1);
+                cbSourceChannel.Items.Add(sourceChannelName);
+                if (sourceChannelName == channel.TotalSrcChannel)
                     cbSourceChannel.SelectedIndex = i;
             }
 
