@@ -66,10 +66,10 @@ namespace CYRARIX
             channelNameAndAddresses.Add(new channelNameAndAddress("-", 0));
             foreach (var channelConfig in plcData.channelsConfig)
             {
-                // The channel itself and channels with InputType 5 are left out of the choices.
+                // The channel itself and other combined inputs are left out of the choices.
                 if (channelConfig.Address != plcData.channelsConfig[channelIndex].Address)
                 {
-                    if (channelConfig.InputType != 5)
+                    if (channelConfig.InputType != (byte)PLCComm.DataPort.ChannelConfigInputTypes.CombinedInput)
                     {
                         channelNameAndAddresses.Add(new channelNameAndAddress(channelConfig.ChannelName, channelConfig.Address));
                     }
