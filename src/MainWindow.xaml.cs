@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Ports;
 using System.Linq;
 using System.Reflection;
 using System.Security.Principal;
@@ -186,9 +185,6 @@ namespace CYRARIX
                     string errorMsg = unitListClass.ReadFromFile(Path.Combine(mainData.mainDirectoryPath, mainData.unitsFolder, "UnitList.txt"), unitList, dictionary);
                     FindCYRARIXDevices();
                 }
-
-                string[] arrayPortNames;
-                arrayPortNames = SerialPort.GetPortNames();
 
                 cbLanguages.Items.Clear();
                 foreach (LangType lang in dictionary.GetLanguageList())
@@ -1674,8 +1670,7 @@ namespace CYRARIX
 
         public static string ByteArrayToString(byte[] ba)
         {
-            string hex = BitConverter.ToString(ba);
-            return hex;
+            return BitConverter.ToString(ba);
         }
 
         private void btnChangeIpApply_Click(object sender, RoutedEventArgs e)
@@ -2003,8 +1998,6 @@ namespace CYRARIX
             int Relais = 0;
             int CAN = 0;
             int total = 0;
-            bool combInput = false;
-            bool rtdInput = false;
             foreach (DataPort.ChannelConfig ch in plcData.channelsConfig)
             {
                 if (ch.InputType == (byte)DataPort.ChannelConfigInputTypes.Analog || ch.InputType == (byte)DataPort.ChannelConfigInputTypes.Temperature) AI++;
@@ -2024,7 +2017,7 @@ namespace CYRARIX
             // The config string counts analog and temperature channels together as AI, AB pulse as
             // EN and the second pulse type as FI. Totalizers are counted but not included in the
             // string.
-            config = string.Format($"AI: {AI}, FI: {FI}, EN: {EN48}, COM: {Com}, Relais: {Relais}, CAN: {CAN}");
+            config = $"AI: {AI}, FI: {FI}, EN: {EN48}, COM: {Com}, Relais: {Relais}, CAN: {CAN}";
             return $"Hardware version: {hardwareVersion} {Environment.NewLine}Configuration: {config}";
         }
 

@@ -18,7 +18,6 @@ namespace CYRARIX
 
         int channelIndex = 0;
         int channelIndexTotal = 0;
-        bool unitFromDMS = false;
         MainData mainData = null;
         Window owner = null;
 
