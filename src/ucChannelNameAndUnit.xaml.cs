@@ -9,14 +9,11 @@ using System.Windows.Media;
 namespace CYRARIX
 {
     /// <summary>
-    /// Interaction logic for ucChannelNameAndUnit.xaml
+    /// Edits one channel's user name and unit, plus visibility and colour when the unit comes
+    /// from the unit catalogue.
     /// </summary>
     public partial class ucChannelNameAndUnit : UserControl
     {
-        /// <summary>
-        /// Edits one channel's user name and unit, plus visibility and colour when the unit comes
-        /// from the unit catalogue.
-        /// </summary>
         dct.LngDictionary dictionary;
         /// <summary>
         /// Index into plcData.channelsConfig and channelListFromDMS, not the device channel number.
