@@ -50,7 +50,7 @@ namespace CYRARIX
         private bool unitFromDMS = false;
         private bool DMSFolderExists = false;
         private UnitListType selectedUnit = null;
-        private Constants.CYRARIXModes DMHmode = Constants.CYRARIXModes.QuickConfigTool;
+        private Constants.CYRARIXModes cyrarixMode = Constants.CYRARIXModes.QuickConfigTool;
         private bool dmsInstalled = false;
         private List<string> channelList = new List<string>();
         private List<PLCComm.PLCUnitType> PLCUnitList = null;
@@ -95,7 +95,7 @@ namespace CYRARIX
                             {
                                 if(tmp.ToString() == mode)
                                 {
-                                    DMHmode = tmp;
+                                    cyrarixMode = tmp;
                                     break;
                                 }
                             }
@@ -121,7 +121,7 @@ namespace CYRARIX
             InitializeComponent();
             // The full configuration mode shows the first hidden tab and the quick mode the
             // second. Both tabs are collapsed in XAML, so the mode can only be switched here.
-            if (DMHmode == Constants.CYRARIXModes.QuickConfigTool)
+            if (cyrarixMode == Constants.CYRARIXModes.QuickConfigTool)
             {
                 Height = 520;
                 Width = 1000;
@@ -176,7 +176,7 @@ namespace CYRARIX
             timer1.Interval = TimeSpan.FromMilliseconds(300);
             timer1.Start();
 
-            if (DMHmode == Constants.CYRARIXModes.QuickConfigTool)
+            if (cyrarixMode == Constants.CYRARIXModes.QuickConfigTool)
             {
                 if (mainData != null)
                 {
